@@ -44,7 +44,7 @@ public sealed class AutoServerItem : IServerItem, INotifyPropertyChanged
     /// <summary>
     /// Always null: the item has no endpoint of its own, and its time comes from the pick.
     /// </summary>
-    public (string, int)? PingEndpoint => null;
+    public (string Host, int Port)? PingEndpoint => null;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
