@@ -59,13 +59,18 @@ public class ConnectTests
         using (runner)
         {
             var config = Path.Combine(SingBoxRunner.ProtectedDir, "xray.json");
-            var xray = Process.GetProcesses().Single(p => File.Exists($"/proc/{p.Id}/cmdline")
-                && File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(config));
+            var xray = Process.GetProcesses().Single(p => CommandLine(p).Contains(config));
             xray.Kill();
             for (int i = 0; i < 50 && deaths.IsEmpty; i++) await Task.Delay(100);
             Assert.StartsWith("xray.exe", Assert.Single(deaths));
             Assert.False(runner.IsRunning);
         }
+    }
+
+    static string CommandLine(Process p)
+    {
+        try { return File.ReadAllText($"/proc/{p.Id}/cmdline"); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return ""; }
     }
 
     [Fact]
