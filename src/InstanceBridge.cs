@@ -21,10 +21,10 @@ public sealed class InstanceBridge : IDisposable
     {
         try
         {
-            using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
-            pipe.Connect(1000);
             var bytes = Encoding.UTF8.GetBytes(message);
             if (bytes.Length > MaxMessageBytes) return false;
+            using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+            pipe.Connect(1000);
             pipe.Write(bytes);
             pipe.Flush();
             return true;

@@ -28,17 +28,9 @@ public static class ProxyLinks
             if (hash >= 0) { name = Uri.UnescapeDataString(rest[(hash + 1)..]).Trim(); rest = rest[..hash]; }
             if (scheme == "vmess") return Vmess(rest, name);
 
-            var query = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             int q = rest.IndexOf('?');
-            if (q >= 0)
-            {
-                foreach (var pair in rest[(q + 1)..].Split('&', StringSplitOptions.RemoveEmptyEntries))
-                {
-                    int eq = pair.IndexOf('=');
-                    query[Uri.UnescapeDataString(eq < 0 ? pair : pair[..eq])] = eq < 0 ? "" : Uri.UnescapeDataString(pair[(eq + 1)..]);
-                }
-                rest = rest[..q];
-            }
+            var query = Query(q < 0 ? "" : rest[(q + 1)..]);
+            if (q >= 0) rest = rest[..q];
             rest = rest.TrimEnd('/');
             int at = rest.LastIndexOf('@');
             string user = at < 0 ? "" : Uri.UnescapeDataString(rest[..at]);
@@ -139,6 +131,18 @@ public static class ProxyLinks
             Alpn = S("alpn"),
             AllowInsecure = Flag(S("allowInsecure")),
         };
+    }
+
+    /// <summary>A link's query as name → unescaped value; names compare ignoring case.</summary>
+    internal static Dictionary<string, string> Query(string query)
+    {
+        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
+        {
+            int eq = pair.IndexOf('=');
+            values[Uri.UnescapeDataString(eq < 0 ? pair : pair[..eq])] = eq < 0 ? "" : Uri.UnescapeDataString(pair[(eq + 1)..]);
+        }
+        return values;
     }
 
     static bool Flag(string v) => v == "1" || v.Equals("true", StringComparison.OrdinalIgnoreCase);

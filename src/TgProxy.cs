@@ -46,12 +46,7 @@ public static class TgProxyParser
         var head = l[..q].TrimEnd('/');
         if (!head.Equals("tg://proxy", StringComparison.OrdinalIgnoreCase) && !head.Equals("https://t.me/proxy", StringComparison.OrdinalIgnoreCase))
             return null;
-        var query = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var pair in l[(q + 1)..].Split('#')[0].Split('&', StringSplitOptions.RemoveEmptyEntries))
-        {
-            var kv = pair.Split('=', 2);
-            query[kv[0]] = kv.Length == 2 ? Uri.UnescapeDataString(kv[1]) : "";
-        }
+        var query = ProxyLinks.Query(l[(q + 1)..].Split('#')[0]);
         if (!query.TryGetValue("server", out var server) || Uri.CheckHostName(server) == UriHostNameType.Unknown) return null;
         if (!query.TryGetValue("port", out var p) || !int.TryParse(p, out var port) || port is < 1 or > 65535) return null;
         if (!query.TryGetValue("secret", out var secret) || secret.Length == 0) return null;
