@@ -37,7 +37,7 @@ public static class CodeLogin
             var body = await response.Content.ReadAsStringAsync();
             if (body.Length > 16 * 1024) return (CodeResult.Unavailable, null);
             using var doc = JsonDocument.Parse(body);
-            var link = doc.RootElement.TryGetProperty("link", out var l) && l.ValueKind == JsonValueKind.String ? l.GetString() : null;
+            var link = doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("link", out var l) && l.ValueKind == JsonValueKind.String ? l.GetString() : null;
             // Only an https subscription address counts as a login.
             return Uri.TryCreate(link, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps
                 ? (CodeResult.Ok, link) : (CodeResult.Unavailable, null);

@@ -45,10 +45,14 @@ public static class ProxyLinks
                 user = plain![..a];
                 endpoint = plain[(a + 1)..];
             }
+            // A Hysteria 2 link without a port means 443; an endpoint that had a port part stays refused.
+            if (scheme is "hy2" or "hysteria2" && ServerNames.SplitEndpoint(endpoint).Port == 0) endpoint += ":443";
             var (host, port) = ServerNames.SplitEndpoint(endpoint);
             if (host.Length == 0 || port is < 1 or > 65535 || user.Length == 0) return null;
             string Q(string key) => query.TryGetValue(key, out var v) ? v : "";
             string name2 = ServerNames.Display(name, host, port);
+            // xhttp's extra is JSON that XrayConfigBuilder parses: a link whose extra is not JSON is broken.
+            if (Q("extra") is { Length: > 0 } extra) JsonDocument.Parse(extra).Dispose();
 
             switch (scheme)
             {

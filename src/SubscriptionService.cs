@@ -76,6 +76,6 @@ public static class SubscriptionService
         var split = (string t) => t.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var lines = split(body);
         if (lines.Any(l => l.Contains("://", StringComparison.Ordinal))) return lines;
-        return ProxyLinks.Base64(string.Concat(lines)) is { } decoded ? split(decoded) : lines;
+        return ProxyLinks.Base64(string.Concat(lines)) is { } decoded ? split(decoded.TrimStart('\uFEFF')) : lines;
     }
 }

@@ -24,6 +24,9 @@ public class CodeLoginTests
             _ when body.Contains("000400") => (400, "{}"),
             _ when body.Contains("000429") => (429, "{}"),
             _ when body.Contains("000503") => (503, "{}"),
+            _ when body.Contains("000001") => (200, "[]"),
+            _ when body.Contains("000002") => (200, "null"),
+            _ when body.Contains("000003") => (200, "\"text\""),
             _ => (200, """{"link":"http://sub.example.com/u/plain"}"""),
         });
         CodeLogin.Endpoint = server.Url;
@@ -31,6 +34,9 @@ public class CodeLoginTests
         Assert.Equal(CodeResult.TooMany, (await CodeLogin.ExchangeAsync("000429")).Item1);
         Assert.Equal(CodeResult.Unavailable, (await CodeLogin.ExchangeAsync("000503")).Item1);
         Assert.Equal((CodeResult.Unavailable, null), await CodeLogin.ExchangeAsync("000200"));
+        // JSON that is not an object is an answer without a link.
+        foreach (var notObject in new[] { "000001", "000002", "000003" })
+            Assert.Equal((CodeResult.Unavailable, null), await CodeLogin.ExchangeAsync(notObject));
         CodeLogin.Endpoint = $"http://127.0.0.1:{SingBoxRunner.FreePort()}/";
         Assert.Equal(CodeResult.Offline, (await CodeLogin.ExchangeAsync("123456")).Item1);
 

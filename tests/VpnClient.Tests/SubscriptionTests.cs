@@ -12,7 +12,8 @@ public class SubscriptionTests
     public async Task LoadFullAsyncReadsEveryServerTheAwgProfileAndTheTerm()
     {
         var vmess = """{"v":"2","ps":"VMess NL","add":"vm.example.com","port":"443","id":"vm-id","aid":"0","net":"ws","path":"/ray","host":"cdn.example.com","tls":"tls","sni":"vm.example.com"}""";
-        var body = TestServer.Base64(string.Join("\n",
+        // The decoded text starts with a BOM, which must not hide the first line.
+        var body = TestServer.Base64("\uFEFF" + string.Join("\n",
             "vless://uuid-1@vl.example.com:443?type=tcp&security=reality&sni=www.microsoft.com&fp=chrome&pbk=PUBKEY&sid=ab12&flow=xtls-rprx-vision#%F0%9F%87%A9%F0%9F%87%AA%20Berlin",
             "vmess://" + TestServer.Base64(vmess),
             "trojan://secret@tr.example.com:8443?type=grpc&serviceName=tun&sni=tr.example.com#Trojan",
@@ -63,8 +64,15 @@ public class SubscriptionTests
         var hy = ProxyLinks.ParseAny("hysteria2://pw@hy.example:443?sni=hy.example&obfs=salamander")!;
         Assert.Equal(("hy2", "hysteria", false), (hy.Protocol, hy.Transport, hy.Supported));
         Assert.False(ProxyLinks.ParseAny("vless://id@h.example:443")!.Supported);
+        // Hysteria 2 without a port means 443.
+        foreach (var scheme in new[] { "hy2", "hysteria2" })
+        {
+            var bare = ProxyLinks.ParseAny(scheme + "://pw@hy.example.com/?sni=hy.example.com#HY")!;
+            Assert.Equal(("hy.example.com", 443, "HY"), (bare.Host, bare.Port, bare.Name));
+        }
 
-        foreach (var broken in new[] { "vless://@h.example:443", "vless://id@h.example:70000", "trojan://pw@h.example", "vmess://%%%", "ss://bm9wZQ@h.example:1", "http://x" })
+        foreach (var broken in new[] { "vless://@h.example:443", "vless://id@h.example:70000", "trojan://pw@h.example", "vmess://%%%", "ss://bm9wZQ@h.example:1", "http://x",
+            "hy2://pw@h.example:abc", "vless://id@h.example:443?type=xhttp&security=tls&extra=%7Bnot-json" })
             Assert.Null(ProxyLinks.ParseAny(broken));
 
         Assert.Equal(SubscriptionService.NormalizeSource("https://sub.example.com/u/AbC?t=1"),
