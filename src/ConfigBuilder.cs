@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -14,14 +15,14 @@ public static class ConfigBuilder
     static readonly string[] Cores = { "xray.exe", "sing-box.exe" };
 
     public static string Build(int socksPort, ExclusionList exclusions, TunnelMode mode, IReadOnlyList<string> customExe,
-        string ruleSetsDir, string user, string pass, int? mixedPort, string vpnDns, string directDns, bool useTun)
+        string ruleSetsDir, string user, string pass, int? mixedPort, string vpnDns, string directDns, bool useTun, string serverHost)
     {
         var inbounds = new JsonArray();
         if (useTun)
             inbounds.Add(new JsonObject
             {
                 ["type"] = "tun", ["tag"] = "tun-in", ["interface_name"] = "VelroVia",
-                ["address"] = new JsonArray("172.19.0.1/30"), ["auto_route"] = true, ["strict_route"] = true, ["stack"] = "mixed",
+                ["address"] = new JsonArray("172.19.0.1/30", "fdfe:dcba:9876::1/126"), ["auto_route"] = true, ["strict_route"] = true, ["stack"] = "mixed",
             });
         if (mixedPort is int port)
             inbounds.Add(new JsonObject { ["type"] = "mixed", ["tag"] = "mixed-in", ["listen"] = "127.0.0.1", ["listen_port"] = port });
@@ -37,6 +38,9 @@ public static class ConfigBuilder
             new JsonObject { ["ip_is_private"] = true, ["outbound"] = "direct" },
         };
         var dnsRules = new JsonArray();
+        // Xray's lookup of its own server must not go through Xray: it would wait for itself.
+        if (!IPAddress.TryParse(serverHost, out _))
+            dnsRules.Add(new JsonObject { ["domain"] = Strings(new[] { serverHost }), ["server"] = "dns-direct" });
         if (mode == TunnelMode.ExceptRussia)
         {
             var apps = customExe.Concat((exclusions.WindowsApps ?? new()).Select(a => a.Exe)).Where(e => e.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();

@@ -1840,7 +1840,7 @@ public partial class MainWindow : System.Windows.Window
                     string xray = XrayConfigBuilder.Build(server, sub, localUser, localPass);
                     string main = ConfigBuilder.Build(sub, _exclusions, _settings.Mode, _settings.CustomExcludedExe,
                                                Path.Combine(SingBoxRunner.DataDir, "rule-sets"), localUser, localPass,
-                                               mixedPort, vpnDns, directDns, useTun);
+                                               mixedPort, vpnDns, directDns, useTun, server.Host);
                     _runner.Start(xray, main, sub, mixedPort, useTun);
                 }
                 else if (selected is AwgProfile awg)

@@ -54,7 +54,7 @@ public sealed class SystemProxy
         {
             var pac = "function FindProxyForURL(url, host) {\n"
                 + "  if (isPlainHostName(host)) return \"DIRECT\";\n"
-                + string.Concat(suffixes.Select(s => $"  if (dnsDomainIs(host, \"{s}\") || dnsDomainIs(host, \".{s}\")) return \"DIRECT\";\n"))
+                + string.Concat(suffixes.Select(s => $"  if (host == \"{s}\" || dnsDomainIs(host, \".{s}\")) return \"DIRECT\";\n"))
                 + $"  return \"PROXY 127.0.0.1:{port}\";\n}}\n";
             key.SetValue("AutoConfigURL", $"http://127.0.0.1:{ServePac(pac)}/proxy.pac");
             key.SetValue("ProxyEnable", 0, RegistryValueKind.DWord);

@@ -15,9 +15,9 @@ public class ConnectTests
         DomainsDirect = { Suffix = { "ru", "xn--p1ai" } },
     };
 
-    static JsonNode SingBox(TunnelMode mode, bool useTun, string rules = "/nonexistent") =>
+    static JsonNode SingBox(TunnelMode mode, bool useTun, string rules = "/nonexistent", string serverHost = "vl.example.com") =>
         JsonNode.Parse(ConfigBuilder.Build(1080, Exclusions, mode, new List<string> { "game.exe", "torrent.exe" }, rules,
-            "u", "p", 2080, "1.1.1.1", "77.88.8.8", useTun))!;
+            "u", "p", 2080, "1.1.1.1", "77.88.8.8", useTun, serverHost))!;
 
     static (SingBoxRunner Runner, ConcurrentQueue<string> Lines, ConcurrentQueue<string> Deaths) Start()
     {
@@ -25,7 +25,7 @@ public class ConnectTests
         int socks = SingBoxRunner.FreePort(), mixed = SingBoxRunner.FreePort();
         var xray = XrayConfigBuilder.Build(server, socks, "user", "pass");
         var singBox = ConfigBuilder.Build(socks, Exclusions, TunnelMode.ExceptRussia, new List<string> { "game.exe", "torrent.exe" },
-            "/nonexistent", "user", "pass", mixed, "1.1.1.1", "77.88.8.8", useTun: true);
+            "/nonexistent", "user", "pass", mixed, "1.1.1.1", "77.88.8.8", useTun: true, server.Host);
         var runner = new SingBoxRunner();
         var lines = new ConcurrentQueue<string>();
         var deaths = new ConcurrentQueue<string>();
@@ -105,12 +105,17 @@ public class ConnectTests
 
         Assert.Equal("tun", (string?)except["inbounds"]![0]!["type"]);
         Assert.Equal("VelroVia", (string?)except["inbounds"]![0]!["interface_name"]);
+        // IPv6 goes through the TUN too, not around it.
+        Assert.Equal("""["172.19.0.1/30","fdfe:dcba:9876::1/126"]""", except["inbounds"]![0]!["address"]!.ToJsonString());
         var noTun = SingBox(TunnelMode.ExceptRussia, useTun: false)["inbounds"]!.AsArray();
         Assert.Equal(("mixed", 2080), ((string?)Assert.Single(noTun)!["type"], (int)noTun[0]!["listen_port"]!));
 
         var dns = except["dns"]!;
         Assert.Equal("""[{"type":"tcp","tag":"dns-vpn","server":"1.1.1.1","detour":"proxy"},{"type":"udp","tag":"dns-direct","server":"77.88.8.8"}]""", dns["servers"]!.ToJsonString());
         Assert.Equal(("dns-vpn", "dns-direct"), ((string?)dns["final"], (string?)only["dns"]!["final"]));
+        // The server's own name is looked up direct before any other rule; an address needs no lookup.
+        Assert.Equal("""{"domain":["vl.example.com"],"server":"dns-direct"}""", dns["rules"]![0]!.ToJsonString());
+        Assert.DoesNotContain("\"domain\"", SingBox(TunnelMode.ExceptRussia, useTun: true, serverHost: "203.0.113.7")["dns"]!["rules"]!.ToJsonString());
     }
 
     [Fact]
