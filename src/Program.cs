@@ -102,6 +102,10 @@ public partial class MainWindow
             Resources["CaptionInk"] = new System.Windows.Media.SolidColorBrush(light ? System.Windows.Media.Color.FromRgb(36, 29, 56) : System.Windows.Media.Color.FromRgb(226, 232, 240));
             Resources["CaptionMutedInk"] = new System.Windows.Media.SolidColorBrush(light ? System.Windows.Media.Color.FromRgb(81, 68, 96) : System.Windows.Media.Color.FromRgb(180, 171, 191));
             Resources["CaptionConnectedInk"] = new System.Windows.Media.SolidColorBrush(light ? System.Windows.Media.Color.FromRgb(8, 118, 87) : System.Windows.Media.Color.FromRgb(110, 231, 183));
+            // The caption row lies on RootGrid's gradient: light takes the page's light background.
+            Stop1.Color = light ? System.Windows.Media.Color.FromRgb(243, 244, 247) : System.Windows.Media.Color.FromRgb(30, 27, 46);
+            Stop2.Color = light ? System.Windows.Media.Color.FromRgb(243, 244, 247) : System.Windows.Media.Color.FromRgb(36, 27, 58);
+            Stop3.Color = light ? System.Windows.Media.Color.FromRgb(243, 244, 247) : System.Windows.Media.Color.FromRgb(15, 23, 42);
         };
         Desktop.ActionRequested += DesktopAction;
         // This sets the selection without _programmaticSelect, so it counts as a user pick: it is
@@ -165,7 +169,7 @@ public partial class MainWindow
             case GarvebexDesktopAction.TelegramProxy:
                 if (busy) HintText.Text = "Сначала отключитесь"; else
                 {
-                    (action == GarvebexDesktopAction.Awg ? AwgTab : VlessTab).IsChecked = true;
+                    (action == GarvebexDesktopAction.Awg ? AwgTab : action == GarvebexDesktopAction.TelegramProxy ? TgTab : VlessTab).IsChecked = true;
                     // SaveSettings reads Mode and Protocol back from the radio buttons, so it must
                     // run after IsChecked is set.
                     SaveSettings();

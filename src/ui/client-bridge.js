@@ -90,7 +90,8 @@
     if (!state || typeof state !== "object") return;
     const phase = LABELS[state.phase] ? state.phase : "idle";
     root.dataset.phase = phase;
-    $("connect").textContent = LABELS[phase];
+    // Telegram proxies open in Telegram rather than connect.
+    $("connect").textContent = phase === "idle" && state.protocol === "telegram" ? "Открыть в Telegram" : LABELS[phase];
     $("status").textContent = STATUS[phase];
     press("protocol", state.protocol);
     press("route", state.route);
