@@ -1459,8 +1459,11 @@ public partial class MainWindow : System.Windows.Window
             if (text.TrimStart().StartsWith("[Interface]", StringComparison.OrdinalIgnoreCase))
             {
                 // The name counts every AmneziaWG profile, including subscription ones. With 2 in
-                // the list it is "AmneziaWG 3".
-                string name = $"AmneziaWG {_awgProfiles.Count(i => i is not AutoServerItem) + 1}";
+                // the list it is "AmneziaWG 3", or the next number that no stored file or listed
+                // profile has.
+                int n = _awgProfiles.Count(i => i is not AutoServerItem) + 1;
+                while (File.Exists(Path.Combine(AwgStorePath, $"AmneziaWG {n}.conf")) || _awgProfiles.OfType<AwgProfile>().Any(p => p.Name == $"AmneziaWG {n}")) n++;
+                string name = $"AmneziaWG {n}";
                 var parsed = AwgParser.Parse(text, name);
                 if (parsed == null)
                 {
@@ -1689,7 +1692,9 @@ public partial class MainWindow : System.Windows.Window
                     StatusText.Text = $"Серверов в списке: {_vless.Count(i => i is not AutoServerItem)}";
                     break;
                 case ImportKind.AmneziaWg:
-                    string name = $"AmneziaWG {_awgProfiles.Count(i => i is not AutoServerItem) + 1}";
+                    int n = _awgProfiles.Count(i => i is not AutoServerItem) + 1;
+                    while (File.Exists(Path.Combine(AwgStorePath, $"AmneziaWG {n}.conf")) || _awgProfiles.OfType<AwgProfile>().Any(p => p.Name == $"AmneziaWG {n}")) n++;
+                    string name = $"AmneziaWG {n}";
                     var profile = AwgParser.Parse(request.Payload, name);
                     if (profile == null) { HintText.Text = "Некорректный конфиг AmneziaWG"; return; }
                     Directory.CreateDirectory(AwgStorePath);
@@ -1822,6 +1827,8 @@ public partial class MainWindow : System.Windows.Window
             // The proxy, DNS and TUN values are read on the UI thread before the work moves off
             // it.
             string vpnDns = _settings.VpnDns, directDns = _settings.DirectDns; bool useTun = _settings.UseTun;
+            // The apps sheet may change the excluded programs meanwhile, so a copy goes along.
+            List<string> customExe = new(_settings.CustomExcludedExe);
             // Сеть, процессы и запись конфигурации — вне UI-потока, иначе окно
             // замирает на них.
             await Task.Run(() =>
@@ -1838,7 +1845,7 @@ public partial class MainWindow : System.Windows.Window
                     string localUser = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(8));
                     string localPass = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
                     string xray = XrayConfigBuilder.Build(server, sub, localUser, localPass);
-                    string main = ConfigBuilder.Build(sub, _exclusions, _settings.Mode, _settings.CustomExcludedExe,
+                    string main = ConfigBuilder.Build(sub, _exclusions, _settings.Mode, customExe,
                                                Path.Combine(SingBoxRunner.DataDir, "rule-sets"), localUser, localPass,
                                                mixedPort, vpnDns, directDns, useTun, server.Host);
                     _runner.Start(xray, main, sub, mixedPort, useTun);

@@ -100,7 +100,7 @@ public sealed record ServerProfile(
                 return false;
             if (AllowInsecure)
                 return false;
-            if (Protocol == "vless")
+            if (Protocol.Equals("vless", StringComparison.OrdinalIgnoreCase))
             {
                 // VLESS must carry a security layer; empty or "none" is refused.
                 if (string.IsNullOrEmpty(Security) || Security.Equals("none", StringComparison.OrdinalIgnoreCase))
@@ -108,11 +108,11 @@ public sealed record ServerProfile(
             }
             // Hysteria2 returns here, so its Security value is never checked; only a non-empty
             // password is required.
-            if (Protocol == "hy2")
+            if (Protocol.Equals("hy2", StringComparison.OrdinalIgnoreCase))
                 return !string.IsNullOrEmpty(Password);
             // Reality passes only for VLESS and only when a public key is present.
             if (Security.Equals("reality", StringComparison.OrdinalIgnoreCase))
-                return !string.IsNullOrEmpty(PublicKey) && Protocol == "vless";
+                return !string.IsNullOrEmpty(PublicKey) && Protocol.Equals("vless", StringComparison.OrdinalIgnoreCase);
             // Remaining protocols pass with empty security, "none" or "tls"; any other value
             // fails.
             return string.IsNullOrEmpty(Security)
