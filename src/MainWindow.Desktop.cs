@@ -78,7 +78,7 @@ public partial class MainWindow
         if (isPresented == _windowPresented) return;
         _windowPresented = isPresented;
 
-        // Nothing on screen needs fresh data while the window is unseen (§12).
+        // Nothing on screen needs fresh data while the window is unseen.
         if (_desktopTimer != null)
             _desktopTimer.Interval = TimeSpan.FromMilliseconds(isPresented ? 700 : 2000);
         Desktop?.Design?.SetPresented(isPresented);
@@ -315,7 +315,7 @@ public partial class MainWindow
             catch (System.Net.Sockets.SocketException) { } catch (OperationCanceledException) { }
             return;
         }
-        // The real public address, retried a few times while the route settles (§12).
+        // The real public address, retried a few times while the route settles.
         await Task.Delay(600);
         // At most 3 tries spaced 1500 ms apart, after a 600 ms start. Every step stops as soon as
         // a newer lookup begins.

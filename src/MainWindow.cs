@@ -127,7 +127,7 @@ public partial class MainWindow : System.Windows.Window
     private AppSettings _settings = new();
     private AppConfig _config = new();
 
-    /// <summary>"Авто" — one entry in a real list, not a second way to pick (§10).</summary>
+    /// <summary>"Авто" — one entry in a real list, not a second way to pick.</summary>
     private readonly AutoServerItem _autoItem = new();
     private readonly System.Windows.Media.Brush _idleBrush = Gradient("#8B5CF6", "#3B82F6");
     private readonly System.Windows.Media.Brush _busyBrush = Gradient("#F59E0B", "#EF4444");
@@ -353,7 +353,7 @@ public partial class MainWindow : System.Windows.Window
             File.Move(tmp, SettingsPath, overwrite: true);
             return true;
         }
-        // Best-effort flush (§11): a failed write must never break the flow.
+        // Best-effort flush: a failed write must never break the flow.
         catch { return false; }
     }
 
@@ -431,7 +431,7 @@ public partial class MainWindow : System.Windows.Window
             catch (Exception ex) { _failedSources.Add(src); HintText.Text = "Не удалось загрузить подписку: " + ex.Message; }
         }
 
-        // Списки упорядочиваются по названию (§8, §10).
+        // Списки упорядочиваются по названию.
         foreach (var list in new[] { _vless, _awgProfiles })
         {
             // Auto is kept out of the sort. PlaceAuto puts it back first when ApplyUi runs.
@@ -443,7 +443,7 @@ public partial class MainWindow : System.Windows.Window
         StatusText.Text = "Не подключено";
         // Подписка, которая перестала работать, не должна молча оставлять
         // пустой список: открываем «Мои подписки», где видно, что с ней
-        // не так и где её можно заменить или удалить (§2/§6). Не поверх
+        // не так и где её можно заменить или удалить. Не поверх
         // открытой шторки добавления.
         if (_failedSources.Count > 0 && !_connected && AddSheet.Visibility != System.Windows.Visibility.Visible)
         {
@@ -457,7 +457,7 @@ public partial class MainWindow : System.Windows.Window
         // The AmneziaWG tab gets no default selection here.
         if (!IsAwg && ServerList.SelectedItem == null) SelectDefault(selectedKey);
 
-        // Автоматический замер в фоне — не чаще раза в пять минут (§10).
+        // Автоматический замер в фоне — не чаще раза в пять минут.
         // Ручное «Проверить» — всегда.
         _ = RunPingAsync(userAsked: false);
     }
@@ -504,7 +504,7 @@ public partial class MainWindow : System.Windows.Window
         finally { _programmaticSelect = false; }
     }
 
-    /// <summary>"Авто" — первый пункт списка, как в Karing (§10): выбирают из него, не
+    /// <summary>"Авто" — первый пункт списка, как в Karing: выбирают из него, не
     /// из отдельного переключателя. В других списках его нет.</summary>
     private void PlaceAuto(ObservableCollection<IServerItem>? target)
     {
@@ -530,7 +530,7 @@ public partial class MainWindow : System.Windows.Window
     private IServerItem? ManualItem(IEnumerable<IServerItem> list) =>
         list.FirstOrDefault(i => i is not AutoServerItem && AutoPicker.Matches(i, _settings.SelectedServer));
 
-    /// <summary>Лучший сервер сейчас: одна короткая попытка соединения до каждого (§10).</summary>
+    /// <summary>Лучший сервер сейчас: одна короткая попытка соединения до каждого.</summary>
     private async Task<IServerItem?> ResolveAutoAsync()
     {
         // Returns null when there is nothing to try. While it runs, _busy blocks the ping run and
@@ -538,7 +538,7 @@ public partial class MainWindow : System.Windows.Window
         var all = ServerList.Items.Cast<IServerItem>().ToList();
         var reachable = all.Where(i => i is not AutoServerItem);
         var manual = ManualItem(reachable);
-        // Проверяем тем протоколом, который выбрал пользователь (§10). На вкладке
+        // Проверяем тем протоколом, который выбрал пользователь. На вкладке
         // «Все» — протоколом выбранного сервера.
         var list = AutoPicker.Candidates(reachable, IsAwg || (IsAll && manual is AwgProfile), manual);
         if (list.Count == 0) return null;
@@ -621,7 +621,7 @@ public partial class MainWindow : System.Windows.Window
 
     private void ApplyUi()
     {
-        // Перестраиваем список вкладки без записи настроек (§7): смена выбора — это не
+        // Перестраиваем список вкладки без записи настроек: смена выбора — это не
         // выбор пользователя.
         _programmaticSelect = true;
         try
@@ -687,7 +687,7 @@ public partial class MainWindow : System.Windows.Window
         return string.IsNullOrEmpty(days) ? "" : " · " + days;
     }
 
-    /// <summary>Текст кнопки подключения по слоту шаблона (§10).</summary>
+    /// <summary>Текст кнопки подключения по слоту шаблона.</summary>
     private void SetCaption(string text)
     {
         // Does nothing when the template has no "Caption" element yet.
@@ -732,7 +732,7 @@ public partial class MainWindow : System.Windows.Window
     private void ServerList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
         UpdatePlanText();
-        // Выбор сервера пользователем (клик по списку) — запоминаем (§7).
+        // Выбор сервера пользователем (клик по списку) — запоминаем.
         // Автовыбор и выбор при переключении вкладок настройки не трогают.
         if (!_programmaticSelect && !IsTg && ServerList.SelectedItem is IServerItem manual)
         {
@@ -823,7 +823,7 @@ public partial class MainWindow : System.Windows.Window
     private async Task CheckForUpdateAsync(bool userAsked)
     {
         var manifest = await UpdateService.CheckAsync();
-        // Адреса прокси Telegram приходят вместе с манифестом обновления (§4).
+        // Адреса прокси Telegram приходят вместе с манифестом обновления.
         // Плохая разметка — старые значения.
         if (TelegramHosts.Parse(UpdateService.LastManifest) is { } hosts
             && !(_settings.TgHosts ?? new()).OrderBy(x => x.Key).SequenceEqual(hosts.OrderBy(x => x.Key)))
@@ -868,7 +868,7 @@ public partial class MainWindow : System.Windows.Window
         if (info == null) return;
 
         // Второй клик после скачивания: устанавливаем — установщик подождёт,
-        // пока мы закроемся, и запустит новую версию сам (§13).
+        // пока мы закроемся, и запустит новую версию сам.
         if (_downloadedInstaller != null)
         {
             UpdateYes.IsEnabled = false; UpdateLater.IsEnabled = false;
@@ -1058,13 +1058,13 @@ public partial class MainWindow : System.Windows.Window
         AnimatePanel(open);
     }
 
-    /// <summary>Ручная проверка серверов (§10).</summary>
+    /// <summary>Ручная проверка серверов.</summary>
     private void PingBtn_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         _ = RunPingAsync(userAsked: true);
     }
 
-    /// <summary>Замер всех серверов видимого списка; по его итогам обновляется пункт «Авто» (§10).</summary>
+    /// <summary>Замер всех серверов видимого списка; по его итогам обновляется пункт «Авто».</summary>
     private async Task RunPingAsync(bool userAsked)
     {
         // Автоматическая проверка — не чаще раза в пять минут; ручная — всегда заново.
@@ -1076,7 +1076,7 @@ public partial class MainWindow : System.Windows.Window
         // Only the newest run stays live, because an earlier one is cancelled.
         _pingCts?.Cancel();
         var cts = _pingCts = new CancellationTokenSource();
-        // Замер над текущим видимым списком (§10).
+        // Замер над текущим видимым списком.
         var items = ServerList.Items.Cast<IServerItem>().ToList();
         var previousHint = HintText.Text;   // объявления («догружен список») не затираем
         if (userAsked) HintText.Text = "Проверяю серверы…";
@@ -1087,7 +1087,7 @@ public partial class MainWindow : System.Windows.Window
             // The earlier hint comes back only while connected. Otherwise it is cleared.
             if (userAsked) HintText.Text = _connected ? previousHint : "";
 
-            // Собранный пинг сразу обновляет пункт «Авто» (§10), если
+            // Собранный пинг сразу обновляет пункт «Авто», если
             // подключение не идёт через него.
             var listed = items.Where(i => i is not AutoServerItem);
             var manual = ManualItem(listed);
@@ -1455,7 +1455,7 @@ public partial class MainWindow : System.Windows.Window
         if (text.Length == 0) { AddHint.Text = "Сначала вставьте ссылку или конфиг"; return; }
         try
         {
-            // Конфиг AmneziaWG узнаётся по содержимому, независимо от вкладки (§10).
+            // Конфиг AmneziaWG узнаётся по содержимому, независимо от вкладки.
             if (text.TrimStart().StartsWith("[Interface]", StringComparison.OrdinalIgnoreCase))
             {
                 // The name counts every AmneziaWG profile, including subscription ones. With 2 in
@@ -1748,7 +1748,7 @@ public partial class MainWindow : System.Windows.Window
         var selected = ServerList.SelectedItem as IServerItem;
         if (selected == null) { StatusText.Text = "Выберите сервер"; HintText.Text = "Нажмите «+» вверху, чтобы добавить подключение"; return; }
 
-        // "Авто" → выбираем лучший сервер прямо сейчас и подключаемся к нему (§10).
+        // "Авто" → выбираем лучший сервер прямо сейчас и подключаемся к нему.
         bool viaAuto = selected is AutoServerItem;
         if (viaAuto)
         {
