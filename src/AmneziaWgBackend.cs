@@ -39,11 +39,11 @@ public sealed class AmneziaWgBackend
         using var p = Process.Start(psi)!;
         // Both pipes are drained asynchronously before waiting, so a full output buffer cannot
         // stall the child until the 20 s timeout.
-        var outTask = p.StandardError.ReadToEndAsync();
-        var innerTask = p.StandardOutput.ReadToEndAsync();
+        var errTask = p.StandardError.ReadToEndAsync();
+        var outTask = p.StandardOutput.ReadToEndAsync();
         if (!p.WaitForExit(20000)) { try { p.Kill(entireProcessTree: true); } catch { } throw new InvalidOperationException("AmneziaWG не отвечает"); }
         // A non-zero exit throws with stderr followed by stdout.
-        if (p.ExitCode != 0) throw new InvalidOperationException("AmneziaWG: " + (outTask.Result + innerTask.Result).Trim());
+        if (p.ExitCode != 0) throw new InvalidOperationException("AmneziaWG: " + (errTask.Result + outTask.Result).Trim());
     }
 
     public void Start(AwgProfile profile)
@@ -110,11 +110,11 @@ public sealed class AmneziaWgBackend
 
     public static List<string> ParseTunnelServices(string scQueryOutput)
     {
-        var dupes = new List<string>();
+        var services = new List<string>();
         foreach (Match m in Regex.Matches(scQueryOutput, @"SERVICE_NAME:\s*(\S+)"))
             if (TunnelServiceName.IsMatch(m.Groups[1].Value))
-                dupes.Add(m.Groups[1].Value);
-        return dupes;
+                services.Add(m.Groups[1].Value);
+        return services;
     }
 
     public static List<string> FindTunnelServices() => ParseTunnelServices(RunSc("query type= service state= all"));
@@ -142,9 +142,9 @@ public sealed class AmneziaWgBackend
     static void SetManualStart(string tunnel)
     {
         // start= demand keeps the tunnel service from starting on its own at boot.
-        foreach (var l in FindTunnelServices().Where(s => s.EndsWith("$" + tunnel, StringComparison.OrdinalIgnoreCase)))
+        foreach (var service in FindTunnelServices().Where(s => s.EndsWith("$" + tunnel, StringComparison.OrdinalIgnoreCase)))
         {
-            RunSc("config " + l + " start= demand");
+            RunSc("config " + service + " start= demand");
         }
     }
 

@@ -26,10 +26,10 @@ public partial class App : Application
         }
         var link = e.Args.FirstOrDefault(ImportLink.LooksLikeImport);
 
-        _single = new System.Threading.Mutex(true, "Local\\VelroVia.SingleInstance", out var initial);
+        _single = new System.Threading.Mutex(true, "Local\\VelroVia.SingleInstance", out var createdNew);
         // A second copy waits 1.5 s in case the holder is exiting, then passes its import link or
         // "show" to the running copy. The message box appears only if that hand-off fails.
-        if (!initial && !_single.WaitOne(1500))
+        if (!createdNew && !_single.WaitOne(1500))
         {
             if (!InstanceBridge.Send(link ?? "show"))
                 MessageBox.Show("Garvebex Boost уже запущен (значок в области уведомлений).", "Garvebex Boost", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -552,7 +552,7 @@ public partial class MainWindow : System.Windows.Window
         try
         {
             // Выбранный пользователем и прошлый лучший передаются отдельно.
-            var (pick, wanted, results) = await AutoPicker.RunAsync(
+            var (pick, elapsed, results) = await AutoPicker.RunAsync(
                 list, CheckOneAsync, _settings.SelectedServer, _settings.LastAutoServer,
                 (item, ms) => Dispatcher.BeginInvoke(() =>
                 {
@@ -574,7 +574,7 @@ public partial class MainWindow : System.Windows.Window
             _autoItem.Update(pick.Item,
                 pick.Ms is int k && _shownPing.TryGetValue(AutoPicker.Key(pick.Item), out var shown) && shown > 0
                     ? shown : pick.Ms, checking: false);
-            AutoLog($"выбор за {wanted} мс: {pick.Item.Title} {(pick.Ms is int m ? m + " мс" : "(запасной: проверка не прошла)")}; " +
+            AutoLog($"выбор за {elapsed} мс: {pick.Item.Title} {(pick.Ms is int m ? m + " мс" : "(запасной: проверка не прошла)")}; " +
                     $"кандидатов {list.Count}, без рабочего ответа {list.Count(c => !results.TryGetValue(AutoPicker.Key(c), out var slow) || slow <= 0)}");
             if (pick.Fallback) HintText.Text = $"Проверка не прошла ни у одного сервера: подключаюсь к «{pick.Item.Title}»";
             return pick.Item;
@@ -588,9 +588,9 @@ public partial class MainWindow : System.Windows.Window
     {
         // _shownPing is static, so these results are shared by every caller and keyed by
         // AutoPicker.Key.
-        var (ping, log) = await PingService.CheckForListAsync(sp, ct);
-        _shownPing[AutoPicker.Key(sp)] = log;
-        return ping;
+        var (real, shown) = await PingService.CheckForListAsync(sp, ct);
+        _shownPing[AutoPicker.Key(sp)] = shown;
+        return real;
     }
 
     /// <summary>Замер одного кандидата "Авто".</summary>
@@ -1837,18 +1837,18 @@ public partial class MainWindow : System.Windows.Window
                 {
                     // The inner port and the system-proxy port must differ, so the second is drawn
                     // again until they do. It exists only for Set and PAC.
-                    int sub = SingBoxRunner.FreePort();
+                    int socksPort = SingBoxRunner.FreePort();
                     if (systemProxyMode is SystemProxyMode.Set or SystemProxyMode.Pac)
-                        do mixedPort = SingBoxRunner.FreePort(); while (mixedPort == sub);
+                        do mixedPort = SingBoxRunner.FreePort(); while (mixedPort == socksPort);
                     // New local credentials for each connection: 8 bytes give 16 hex characters,
                     // and 16 bytes give 32.
                     string localUser = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(8));
                     string localPass = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
-                    string xray = XrayConfigBuilder.Build(server, sub, localUser, localPass);
-                    string main = ConfigBuilder.Build(sub, _exclusions, _settings.Mode, customExe,
+                    string xray = XrayConfigBuilder.Build(server, socksPort, localUser, localPass);
+                    string main = ConfigBuilder.Build(socksPort, _exclusions, _settings.Mode, customExe,
                                                Path.Combine(SingBoxRunner.DataDir, "rule-sets"), localUser, localPass,
                                                mixedPort, vpnDns, directDns, useTun, server.Host);
-                    _runner.Start(xray, main, sub, mixedPort, useTun);
+                    _runner.Start(xray, main, socksPort, mixedPort, useTun);
                 }
                 else if (selected is AwgProfile awg)
                 {

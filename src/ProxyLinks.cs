@@ -50,7 +50,7 @@ public static class ProxyLinks
             var (host, port) = ServerNames.SplitEndpoint(endpoint);
             if (host.Length == 0 || port is < 1 or > 65535 || user.Length == 0) return null;
             string Q(string key) => query.TryGetValue(key, out var v) ? v : "";
-            string name2 = ServerNames.Display(name, host, port);
+            string displayName = ServerNames.Display(name, host, port);
             // xhttp's extra is JSON that XrayConfigBuilder parses: a link whose extra is not JSON is broken.
             if (Q("extra") is { Length: > 0 } extra) JsonDocument.Parse(extra).Dispose();
 
@@ -58,7 +58,7 @@ public static class ProxyLinks
             {
                 case "vless":
                 case "trojan":
-                    return Common(new ServerProfile(name2, host, port, scheme == "vless" ? user : "", Q("flow"), Q("sni"), Q("pbk"), Q("sid"), Q("fp"))
+                    return Common(new ServerProfile(displayName, host, port, scheme == "vless" ? user : "", Q("flow"), Q("sni"), Q("pbk"), Q("sid"), Q("fp"))
                     {
                         Protocol = scheme,
                         Password = scheme == "trojan" ? user : "",
@@ -70,11 +70,11 @@ public static class ProxyLinks
                     var creds = user.Contains(':') ? user : Base64(user);
                     int colon = creds?.IndexOf(':') ?? -1;
                     if (colon <= 0) return null;
-                    return new ServerProfile(name2, host, port, "", "", "", "", "", "")
+                    return new ServerProfile(displayName, host, port, "", "", "", "", "", "")
                     { Protocol = "ss", Method = creds![..colon], Password = creds[(colon + 1)..], Security = "" };
                 case "hy2":
                 case "hysteria2":
-                    return new ServerProfile(name2, host, port, "", "", Q("sni"), "", "", "")
+                    return new ServerProfile(displayName, host, port, "", "", Q("sni"), "", "", "")
                     {
                         Protocol = "hy2", Password = user, Transport = "hysteria", Security = "tls",
                         Obfs = Q("obfs"), Alpn = Q("alpn"), AllowInsecure = Flag(Q("insecure")) || Flag(Q("allowInsecure")),

@@ -26,7 +26,7 @@ public static class ServerNames
             int close = ep.IndexOf(']');
             if (close < 0) return (ep, 0);
             var rest = ep[(close + 1)..];
-            return (ep[1..close], rest.StartsWith(':') && int.TryParse(rest[1..], out var p6) ? p6 : 0);
+            return (ep[1..close], rest.StartsWith(':') && int.TryParse(rest[1..], out var v6Port) ? v6Port : 0);
         }
         int c = ep.LastIndexOf(':');
         // Two or more colons without brackets is a bare IPv6 address, not host:port.

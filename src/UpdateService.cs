@@ -76,7 +76,7 @@ public static class UpdateService
                 (sz.ValueKind != JsonValueKind.Number ||
                  !sz.TryGetInt64(out size) || size <= 0 || size > MaxInstallerBytes))
                 return null;
-            if (!Version.TryParse(version, out var v2) || v2 <= current)
+            if (!Version.TryParse(version, out var latest) || latest <= current)
                 return null;
             if (!Hex64.IsMatch(sha)) return null;
             if (!IsAllowedInstallerUrl(url, out _)) return null;
@@ -109,13 +109,13 @@ public static class UpdateService
         {
             try
             {
-                using var req = await Http.GetAsync(url,
+                using var response = await Http.GetAsync(url,
                     HttpCompletionOption.ResponseHeadersRead, ct);
-                if (!req.IsSuccessStatusCode) continue;
-                if (req.Content.Headers.ContentLength is > 64 * 1024) continue;
-                if (req.Content.Headers.ContentType?.MediaType
+                if (!response.IsSuccessStatusCode) continue;
+                if (response.Content.Headers.ContentLength is > 64 * 1024) continue;
+                if (response.Content.Headers.ContentType?.MediaType
                     is { } mime && !mime.Contains("json", StringComparison.OrdinalIgnoreCase)) continue;
-                await using var src = await req.Content.ReadAsStreamAsync(ct);
+                await using var src = await response.Content.ReadAsStreamAsync(ct);
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 cts.CancelAfter(Http.Timeout);
                 var buf = new byte[65537];
@@ -150,24 +150,24 @@ public static class UpdateService
         var target = Path.Combine(dir, Path.GetFileName(src!.AbsolutePath));
         try
         {
-            using (var req = await Http.GetAsync(src, HttpCompletionOption.ResponseHeadersRead, ct))
+            using (var response = await Http.GetAsync(src, HttpCompletionOption.ResponseHeadersRead, ct))
             {
-                if (req.StatusCode != HttpStatusCode.OK)
-                    throw new InvalidOperationException($"Сервер обновлений ответил {(int)req.StatusCode}");
-                var total = req.Content.Headers.ContentLength ?? 0;
+                if (response.StatusCode != HttpStatusCode.OK)
+                    throw new InvalidOperationException($"Сервер обновлений ответил {(int)response.StatusCode}");
+                var total = response.Content.Headers.ContentLength ?? 0;
                 if (total > MaxInstallerBytes || (info.Size > 0 && total > 0 && total != info.Size))
                     throw new InvalidOperationException("Размер файла обновления не совпадает с ожидаемым");
                 long max = info.Size > 0 ? info.Size : MaxInstallerBytes;
                 if (total <= 0 && info.Size > 0) total = info.Size;
 
-                await using var src_ = await req.Content.ReadAsStreamAsync(ct);
+                await using var body = await response.Content.ReadAsStreamAsync(ct);
                 await using (var fs = new FileStream(target, FileMode.CreateNew,
                     FileAccess.Write, FileShare.None, 80 * 1024, FileOptions.Asynchronous))
                 {
                     var buf = new byte[80 * 1024];
                     long got = 0;
                     int read;
-                    while ((read = await src_.ReadAsync(buf, ct)) > 0)
+                    while ((read = await body.ReadAsync(buf, ct)) > 0)
                     {
                         got += read;
                         if (got > max)
@@ -181,20 +181,20 @@ public static class UpdateService
                         throw new InvalidOperationException("Файл обновления пуст");
                 }
             }
-            var fs2 = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read);
+            var installer = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read);
             try
             {
-                await Task.Run(() => VerifyInstaller(fs2, target, info.Sha256), ct);
+                await Task.Run(() => VerifyInstaller(installer, target, info.Sha256), ct);
                 lock (Gate)
                 {
-                    _verifiedHandle = fs2;
+                    _verifiedHandle = installer;
                     _verifiedPath = target;
                     _verifiedSha = info.Sha256;
                 }
             }
             catch
             {
-                fs2.Dispose();
+                installer.Dispose();
                 throw;
             }
             progress?.Report(1.0);
@@ -394,8 +394,8 @@ public static class UpdateService
             };
             if (!elevated)
             {
-                var us = WindowsIdentity.GetCurrent().User;
-                if (us != null) principals.Add(us);
+                var user = WindowsIdentity.GetCurrent().User;
+                if (user != null) principals.Add(user);
             }
             foreach (var principal in principals)
                 sec.AddAccessRule(new FileSystemAccessRule(principal, FileSystemRights.FullControl,
