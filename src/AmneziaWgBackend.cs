@@ -175,8 +175,4 @@ public sealed class AmneziaWgBackend
         }
         throw new InvalidOperationException("Туннель AmneziaWG не запустился. Проверьте конфигурацию.");
     }
-
-    public AmneziaWgBackend()
-    {
-    }
 }

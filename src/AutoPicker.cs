@@ -94,7 +94,7 @@ public static class AutoPicker
             // no entry in results.
             try { ms = await check(c, cts.Token); }
             catch (OperationCanceledException) { return; }
-            catch { ms = -3; }
+            catch { ms = PingService.Failed; }
             results[Key(c)] = ms;
             onResult?.Invoke(c, ms);
             if (ms > 0) firstOk.TrySetResult();

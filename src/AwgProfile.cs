@@ -54,7 +54,7 @@ public sealed class AwgProfile : IServerItem, INotifyPropertyChanged
     /// <summary>
     /// Without a usable endpoint no ping text is shown and the badge stays gray.
     /// </summary>
-    public Brush PingBrush => PingEndpoint is { } ep ? PingService.BrushFor(ep.Host, ep.Port) : System.Windows.Media.Brushes.Gray;
+    public Brush PingBrush => PingEndpoint is { } ep ? PingService.BrushFor(ep.Host, ep.Port) : Brushes.Gray;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 

@@ -240,12 +240,12 @@ public partial class MainWindow : System.Windows.Window
         {
             // A background start hides the window only when a tray icon exists, because otherwise
             // the window could not be reached again.
-            if (System.Environment.GetCommandLineArgs().Contains("--background") && _tray != null)
+            if (Environment.GetCommandLineArgs().Contains("--background") && _tray != null)
                 Hide();
             await ReloadServersAsync();
             // Background starts never check for updates. Otherwise the check runs 4 s after the
             // list has loaded.
-            if (!System.Environment.GetCommandLineArgs().Contains("--background"))
+            if (!Environment.GetCommandLineArgs().Contains("--background"))
             {
                 await Task.Delay(4000);
                 await CheckForUpdateAsync(userAsked: false);
@@ -561,7 +561,7 @@ public partial class MainWindow : System.Windows.Window
                     if (item.PingEndpoint is var (h, p))       // кеш замера тоже, чтобы пинг совпадал с проверкой
                         PingService.Set(h, p, _shownPing.TryGetValue(AutoPicker.Key(item), out var sp) ? sp : ms);
                     item.NotifyPing();
-                }), 5000, 800);
+                }), AutoPicker.BudgetMs, AutoPicker.GraceMs);
             // With no pick, LastAutoServer keeps its previous value.
             if (pick == null) return null;
             // Запасной выбор — не «лучший сервер», его не запоминаем.
@@ -572,7 +572,7 @@ public partial class MainWindow : System.Windows.Window
             }
             // Показываем тот же пинг, что и в списке рядом, если он есть.
             _autoItem.Update(pick.Item,
-                pick.Ms is int k && _shownPing.TryGetValue(AutoPicker.Key(pick.Item), out var shown) && shown > 0
+                pick.Ms != null && _shownPing.TryGetValue(AutoPicker.Key(pick.Item), out var shown) && shown > 0
                     ? shown : pick.Ms, checking: false);
             AutoLog($"выбор за {elapsed} мс: {pick.Item.Title} {(pick.Ms is int m ? m + " мс" : "(запасной: проверка не прошла)")}; " +
                     $"кандидатов {list.Count}, без рабочего ответа {list.Count(c => !results.TryGetValue(AutoPicker.Key(c), out var slow) || slow <= 0)}");
@@ -597,7 +597,7 @@ public partial class MainWindow : System.Windows.Window
     private static Task<int> CheckOneAsync(IServerItem item, CancellationToken ct) => item switch
     {
         ServerProfile sp => CheckVlessAsync(sp, ct),
-        _ => item.PingEndpoint is var (h, p) ? PingService.MeasureAsync(h, p, ct) : Task.FromResult(-2),
+        _ => item.PingEndpoint is var (h, p) ? PingService.MeasureAsync(h, p, ct) : Task.FromResult(PingService.NotMeasured),
     };
 
     /// <summary>Одна строка в auto.log с отметкой времени; файл больше 64 КБ начинается заново.</summary>
@@ -1007,14 +1007,13 @@ public partial class MainWindow : System.Windows.Window
         // FillBehavior.Stop plus the local Height set below keeps the end value after the
         // animation. On completion an open panel goes back to NaN so it sizes to its content.
         anim.FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop;
-        var endH = to;
         anim.Completed += (_, _) => { PanelBody.Height = open ? double.NaN : 0; PanelContent.Opacity = open ? 1 : 0; };
         PanelContent.BeginAnimation(System.Windows.UIElement.OpacityProperty,
             new System.Windows.Media.Animation.DoubleAnimation(open ? 1 : 0, TimeSpan.FromMilliseconds(260)));
         PanelBody.BeginAnimation(System.Windows.FrameworkElement.HeightProperty, anim);
         // The local value is set right away. The running animation overrides it until it
         // completes.
-        PanelBody.Height = endH;
+        PanelBody.Height = to;
     }
 
     private bool _dragging, _dragMoved;
@@ -1426,8 +1425,8 @@ public partial class MainWindow : System.Windows.Window
         };
         if (dialog.ShowDialog() != true) return;
         // Files over 1,000,000 bytes are refused before reading.
-        if (new System.IO.FileInfo(dialog.FileName).Length > 1_000_000) { AddHint.Text = "Файл слишком большой"; return; }
-        AddBox.Text = System.IO.File.ReadAllText(dialog.FileName);
+        if (new FileInfo(dialog.FileName).Length > 1_000_000) { AddHint.Text = "Файл слишком большой"; return; }
+        AddBox.Text = File.ReadAllText(dialog.FileName);
         // Конфиг определяется сам — вкладка переключается на него же.
         if (AddBox.Text.Contains("[Interface]", StringComparison.OrdinalIgnoreCase))
             AddAwgTab.IsChecked = true;
@@ -1550,7 +1549,7 @@ public partial class MainWindow : System.Windows.Window
 
     private void RefreshAppsList()
     {
-        var list = new System.Collections.Generic.List<AppEntry>();
+        var list = new List<AppEntry>();
         // Only the user's programs get a remove button.
         foreach (var exe in _settings.CustomExcludedExe)
             list.Add(new AppEntry { Display = exe, Exe = exe, RemoveVisibility = System.Windows.Visibility.Visible });

@@ -163,13 +163,13 @@ namespace VpnClient
     private static async Task<int> MeasureUdpHostAsync(string host, CancellationToken ct)
     {
       (IPAddress, int)? nic = FindPhysicalAdapter();
-      if (!nic.HasValue) return -2;
+      if (!nic.HasValue) return NotMeasured;
       try
       {
         IPAddress? target = IPAddress.TryParse(host, out IPAddress? parsed)
           ? parsed
           : (await Dns.GetHostAddressesAsync(host, ct)).FirstOrDefault(item => item.AddressFamily == AddressFamily.InterNetwork);
-        if (target == null || target.AddressFamily != AddressFamily.InterNetwork) return -2;
+        if (target == null || target.AddressFamily != AddressFamily.InterNetwork) return NotMeasured;
         // The bytes are kept in network order as laid out in memory, which is the form
         // GetBestInterface expects.
         uint destination = BitConverter.ToUInt32(target.GetAddressBytes());
@@ -181,9 +181,9 @@ namespace VpnClient
         using Ping ping = new();
         for (int i = 0; i < 2; i++)
         {
-          if (!RoutedThroughAdapter()) return -2;
+          if (!RoutedThroughAdapter()) return NotMeasured;
           PingReply reply = await ping.SendPingAsync(target, TimeSpan.FromMilliseconds(2500), Array.Empty<byte>(), null, ct);
-          if (!RoutedThroughAdapter()) return -2;
+          if (!RoutedThroughAdapter()) return NotMeasured;
           if (reply.Status == IPStatus.Success)
             best = Math.Min(best, (int)Math.Max(1L, reply.RoundtripTime));
         }
@@ -195,11 +195,11 @@ namespace VpnClient
       }
       catch (PingException)
       {
-        return -2;
+        return NotMeasured;
       }
       catch (SocketException)
       {
-        return -2;
+        return NotMeasured;
       }
     }
 
@@ -208,7 +208,7 @@ namespace VpnClient
       // Port 0 takes the ICMP ping path instead of a TCP connect.
       if (port == 0) return await MeasureUdpHostAsync(host, ct);
       (IPAddress, int)? nic = FindPhysicalAdapter();
-      if (!nic.HasValue) return -2;
+      if (!nic.HasValue) return NotMeasured;
       IPAddress? target;
       try
       {
@@ -222,8 +222,8 @@ namespace VpnClient
       }
       catch
       {
-        // A DNS failure is reported as -1 (no answer), unlike a missing adapter, which gives -2
-        // (not measured).
+        // A DNS failure is reported as -1 (no answer), unlike a missing adapter, which gives
+        // NotMeasured.
         return -1;
       }
       if (target == null || target.AddressFamily != AddressFamily.InterNetwork) return -1;

@@ -428,7 +428,7 @@ public static class UpdateService
     {
         try
         {
-            var roots = Directory.GetDirectories(DownloadRoot, "VelroVia-upd-*").ToList();
+            var roots = Directory.GetDirectories(DownloadRoot, DirPrefix + "*").ToList();
             // Также каталог загрузки прежних сборок в TEMP.
             roots.Add(Path.Combine(Path.GetTempPath(), "VelroVia-update"));
             foreach (var d in roots)
