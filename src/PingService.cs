@@ -160,7 +160,7 @@ namespace VpnClient
       || s.Contains("VMware", StringComparison.OrdinalIgnoreCase)
       || s.Contains("Loopback", StringComparison.OrdinalIgnoreCase);
 
-    private static async Task<int> MeasureUdpHostAsync(string host, CancellationToken ct)
+    private static async Task<int> MeasureIcmpAsync(string host, CancellationToken ct)
     {
       (IPAddress, int)? nic = FindPhysicalAdapter();
       if (!nic.HasValue) return NotMeasured;
@@ -206,7 +206,7 @@ namespace VpnClient
     public static async Task<int> MeasureAsync(string host, int port, CancellationToken ct)
     {
       // Port 0 takes the ICMP ping path instead of a TCP connect.
-      if (port == 0) return await MeasureUdpHostAsync(host, ct);
+      if (port == 0) return await MeasureIcmpAsync(host, ct);
       (IPAddress, int)? nic = FindPhysicalAdapter();
       if (!nic.HasValue) return NotMeasured;
       IPAddress? target;
